@@ -134,20 +134,20 @@ namespace RickSanchez.Example
                 return 1;
             }
 
-            // Each line is printed when its text changes
+            // Each line is printed when its text changes. Lines that change in the same frame are
+            // printed in the order the plug-in makes those changes: a slap shakes the camera, kills,
+            // releases the player, and only then is he killed.
             List<Func<string>> watches = new List<Func<string>>
             {
-                () => enemy.isEnemyDead ? "Rick dies" : $"Rick is {(enemy.enemyBehaviourStates != null ? enemy.enemyBehaviourStates[enemy.currentBehaviourStateIndex].name : "spawned")}",
-                () => enemy == null ? "Rick is destroyed" : null,
+                () => enemy.isEnemyDead ? null : $"Rick is {(enemy.enemyBehaviourStates != null ? enemy.enemyBehaviourStates[enemy.currentBehaviourStateIndex].name : "spawned")}",
                 () => $"Rick is owned by client {enemy.OwnerClientId}",
-                () => players[0].isMovementHindered > 0 ? $"player 0 is hindered (movement x{players[0].hinderedMultiplier})" : "player 0 moves freely",
                 () => HUDManager.Instance.shakes.Count > 0 ? $"camera shake {HUDManager.Instance.shakes[HUDManager.Instance.shakes.Count - 1]} (#{HUDManager.Instance.shakes.Count})" : null,
             };
-            foreach (PlayerControllerB player in players)
-            {
-                watches.Add(() => player.inAnimationWithEnemy != null ? $"player {player.playerClientId} is pinned" : $"player {player.playerClientId} is released");
-                watches.Add(() => player.isPlayerDead ? $"player {player.playerClientId} dies ({player.causeOfDeath}), health {player.health}" : $"player {player.playerClientId} has {player.health} health");
-            }
+            watches.AddRange(players.Select<PlayerControllerB, Func<string>>(player => () => player.isPlayerDead ? $"player {player.playerClientId} dies ({player.causeOfDeath}), health {player.health}" : $"player {player.playerClientId} has {player.health} health"));
+            watches.Add(() => players[0].isMovementHindered > 0 ? $"player 0 is hindered (movement x{players[0].hinderedMultiplier})" : "player 0 moves freely");
+            watches.AddRange(players.Select<PlayerControllerB, Func<string>>(player => () => player.inAnimationWithEnemy != null ? $"player {player.playerClientId} is pinned" : $"player {player.playerClientId} is released"));
+            watches.Add(() => enemy.isEnemyDead ? "Rick dies" : null);
+            watches.Add(() => enemy == null ? "Rick is destroyed" : null);
             string[] last = watches.Select(watch => watch()).ToArray();
             Host.Run(seconds, time =>
             {
