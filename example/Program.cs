@@ -134,9 +134,9 @@ namespace RickSanchez.Example
                 return 1;
             }
 
-            // Each line is printed when its text changes. Lines that change in the same frame are
-            // printed in the order the plug-in makes those changes: a slap shakes the camera, kills,
-            // releases the player, and only then is he killed.
+            // Each line is printed when its text changes. Lines that change in the same frame print
+            // in the order of this list, which follows the plug-in's: a state switch before the hinder
+            // and the pin, and a slap's shake, kill and release before his death.
             List<Func<string>> watches = new List<Func<string>>
             {
                 () => enemy.isEnemyDead ? null : $"Rick is {(enemy.enemyBehaviourStates != null ? enemy.enemyBehaviourStates[enemy.currentBehaviourStateIndex].name : "spawned")}",
