@@ -441,9 +441,10 @@ namespace RickSanchez
             {
                 return;
             }
-            // Hinder the local player while they are the stalked target and alive
+            // Hinder the local player while they are the stalked target and alive, but not while
+            // the pin holds them, as the knockdown lifts the hinder for the pin
             bool hindering = currentBehaviourStateIndex != (int)State.SearchingForPlayer && stalkedPlayerId == (int)localPlayer.playerClientId
-                && localPlayer.isPlayerControlled && !localPlayer.isPlayerDead;
+                && localPlayer.isPlayerControlled && !localPlayer.isPlayerDead && !localPlayerPinned;
             // Back up for anything that resets the hinder count elsewhere, so it never goes negative
             if (hinderingLocalPlayer && localPlayer.isMovementHindered <= 0)
             {
