@@ -208,7 +208,7 @@ namespace RickSanchez
             currentBehaviourStateIndex = (int)State.SearchingForPlayer;
             lastSeenState = currentBehaviourStateIndex;
 
-            agent.speed = 3f;
+            agent.speed = SearchSpeed;
 
             // Makes sure there is an entry for every State value. Entries that already exist are
             // kept, and missing ones are created and named after the enum value. Example: with two
@@ -504,7 +504,7 @@ namespace RickSanchez
             {
                 case (int)State.SearchingForPlayer:
                     // Resets the speed that the other states lowered.
-                    agent.speed = 3f;
+                    agent.speed = SearchSpeed;
                     if (FoundClosestPlayerInRange(SightRange, SenseRange))
                     {
                         StopSearch(currentSearch);
